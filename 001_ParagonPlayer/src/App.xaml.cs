@@ -894,7 +894,7 @@ public partial class App : Application
                 // alternate -- reapplying the primary here would overwrite it.
                 if (!existing.IsAlternationShowingAlternate)
                 {
-                    _ = existing.ApplyContentAsync(contentUrl, displayId, contentType: contentType, pdfPages: pdfPages, rotationSeconds: rotationSeconds, context: $"monitor #{i + 1} / {displayName}", sourceId: resolvedSourceId, version: resolvedVersion, checksumSha256: resolvedChecksum, pdfPageChecksumsSha256: resolvedPdfPageChecksums);
+                    _ = existing.ApplyContentAsync(contentUrl, displayId, sourceType: contentType, pdfPages: pdfPages, rotationSeconds: rotationSeconds, applyReason: $"monitor #{i + 1} / {displayName}", contentId: resolvedSourceId, version: resolvedVersion, checksumSha256: resolvedChecksum, pdfPageChecksumsSha256: resolvedPdfPageChecksums);
                 }
             }
             else

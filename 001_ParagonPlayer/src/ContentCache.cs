@@ -575,7 +575,7 @@ public static class ContentCache
         }
     }
 
-    private static string ComputeSha256(string filePath)
+    internal static string ComputeSha256(string filePath)
     {
         using var stream = File.OpenRead(filePath);
         var hash = SHA256.HashData(stream);

@@ -59,6 +59,39 @@ public class DeviceConfig
     public List<CommandDto> Commands { get; set; } = new();
 }
 
+/// <summary>
+/// A remote command the backend delivers once, inside the config response.
+/// </summary>
+public class CommandDto
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("command_type")]
+    public string CommandType { get; set; } = "";
+
+    /// <summary>
+    /// Null targets every display.
+    /// </summary>
+    [JsonPropertyName("target_display_id")]
+    public string? TargetDisplayId { get; set; }
+}
+
+/// <summary>
+/// A player release offered to this device; ChecksumSha256 is null when the backend has none.
+/// </summary>
+public class PlayerUpdateInfo
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("download_url")]
+    public string DownloadUrl { get; set; } = "";
+
+    [JsonPropertyName("checksum_sha256")]
+    public string? ChecksumSha256 { get; set; }
+}
+
 public class DisplayConfig
 {
     [JsonPropertyName("display_id")]

@@ -481,7 +481,7 @@ namespace ParagonPlayer
                 // The download is started fire-and-forget on every navigation, and its outcome is
                 // not observed here. A video navigated with the remote URL switches to the cached
                 // copy only when the next navigation happens.
-                _ = ContentCache.EnsureVideoCachedAsync(contentId, url, version, checksumSha256);
+                ContentCache.EnsureVideoCachedAsync(contentId, url, version, checksumSha256);
                 target.CoreWebView2.NavigateToString(BuildVideoHtml(cachedUrl ?? url));
             }
             else if (sourceType == "pdf")
@@ -490,7 +490,7 @@ namespace ParagonPlayer
                 // otherwise the remote page URLs.
                 List<string> pageUrlsToUse = ContentCache.TryGetCachedPdfUrls(contentId, version, (pdfPages ?? new List<string>()).Count)
                     ?? pdfPages ?? new List<string>();
-                _ = ContentCache.EnsurePdfCachedAsync(contentId, pdfPages, version, pdfPageChecksumsSha256);
+                ContentCache.EnsurePdfCachedAsync(contentId, pdfPages, version, pdfPageChecksumsSha256);
                 target.CoreWebView2.NavigateToString(BuildPdfSlideshowHtml(pageUrlsToUse, rotationSeconds));
             }
             else
