@@ -28,8 +28,9 @@ public class SupervisorTests
     }
 
     /// <summary>
-    /// Takes the loop's 60 s first delay. A copy of sleep named ParagonWatchdog with an old liveness
-    /// file is killed as frozen; a second worker watching a name nothing runs reports it missing.
+    /// Takes the loop's 60 s first delay and one more check. A copy of sleep named ParagonWatchdog
+    /// with an old liveness file is killed as frozen, and a fresh copy started after it is left
+    /// running; a second worker watching a name nothing runs reports it missing.
     /// Both relaunches can only fail off Windows, and the loop logs that and goes on.
     /// </summary>
     [Fact]
@@ -62,6 +63,11 @@ public class SupervisorTests
             Assert.Contains("treating as frozen", log);
             Assert.Contains($"\"{missingName}\" isn't running -- attempting to relaunch it", log);
             Assert.Contains("Supervisor loop error (ignored, continuing)", log);
+
+            // A fresh Watchdog that has not touched the liveness file yet outlives the next check.
+            using var fresh = Process.Start(fakeWatchdog, "300");
+            Assert.False(fresh.WaitForExit(TimeSpan.FromSeconds(35)), "the fresh watchdog was killed as frozen");
+            fresh.Kill();
         }
         finally
         {

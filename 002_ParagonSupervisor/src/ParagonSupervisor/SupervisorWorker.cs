@@ -69,7 +69,9 @@ class SupervisorWorker : BackgroundService
 
     void CheckAndRelaunchIfMissing()
     {
-        var existing = Process.GetProcessesByName(_watchdogProcessName).FirstOrDefault();
+        var processes = Process.GetProcessesByName(_watchdogProcessName);
+        foreach (var other in processes.Skip(1)) other.Dispose();
+        using var existing = processes.FirstOrDefault();
         if (existing != null)
         {
             if (!IsWatchdogFrozen(out var staleness))
@@ -84,7 +86,13 @@ class SupervisorWorker : BackgroundService
             Log($"\"{_watchdogProcessName}\" is running but its liveness signal is " +
                 $"{staleness.TotalSeconds:0}s old (threshold " +
                 $"{WatchdogFreezeThreshold.TotalSeconds:0}s) -- treating as frozen.");
-            try { existing.Kill(); }
+            try
+            {
+                existing.Kill();
+                // The fresh Watchdog hasn't touched the liveness file yet: drop the stale one,
+                // so the next check doesn't judge the new instance frozen before its first cycle.
+                File.Delete(WatchdogLivenessPath);
+            }
             catch (Exception ex) { Log($"Couldn't kill the frozen \"{_watchdogProcessName}\" process (continuing to relaunch anyway): {ex.Message}"); }
         }
         else
