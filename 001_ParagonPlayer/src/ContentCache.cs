@@ -201,6 +201,7 @@ public static class ContentCache
             return; // another download for this exact content_id is already in flight
         }
 
+        string? tempPath = null;
         try
         {
             Directory.CreateDirectory(VideosDir);
@@ -217,7 +218,7 @@ public static class ContentCache
             var finalPath = VideoFilePath(contentId);
             // A unique temp name keeps two overlapping attempts from writing into the same partial
             // file.
-            var tempPath = $"{finalPath}.downloading-{Guid.NewGuid():N}.tmp";
+            tempPath = $"{finalPath}.downloading-{Guid.NewGuid():N}.tmp";
 
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(20) };
             using (var response = await http.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead))
@@ -273,6 +274,9 @@ public static class ContentCache
         {
             PlayerLog.Write($"ContentCache: FAILED to cache video {contentId} -- {ex.Message}. Will retry on a later poll.");
             LastFailureUtc[key] = DateTime.UtcNow;
+            // A partial download, or one whose move failed, is not left behind in the cache
+            // folder (orphan GC only sweeps .mp4 files).
+            if (tempPath != null) SafeDelete(tempPath);
         }
         finally
         {
@@ -380,6 +384,7 @@ public static class ContentCache
             return;
         }
 
+        string? tempPath = null;
         try
         {
             Directory.CreateDirectory(PdfDir(contentId));
@@ -404,7 +409,7 @@ public static class ContentCache
             for (var i = 0; i < pageUrls.Count; i++)
             {
                 var finalPath = PdfPageFilePath(contentId, i);
-                var tempPath = $"{finalPath}.downloading-{Guid.NewGuid():N}.tmp";
+                tempPath = $"{finalPath}.downloading-{Guid.NewGuid():N}.tmp";
 
                 using (var response = await http.GetAsync(pageUrls[i], HttpCompletionOption.ResponseHeadersRead))
                 {
@@ -451,6 +456,7 @@ public static class ContentCache
         {
             PlayerLog.Write($"ContentCache: FAILED to cache PDF {contentId} -- {ex.Message}. Will retry on a later poll.");
             LastFailureUtc[key] = DateTime.UtcNow;
+            if (tempPath != null) SafeDelete(tempPath);
         }
         finally
         {

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using ParagonPlayer;
 using Xunit;
 
@@ -43,6 +46,31 @@ public class ContentCacheTests(BackendStandIn backend)
 
         Assert.Null(ContentCache.TryGetCachedVideoUrl(badId, 1));
         Assert.False(File.Exists(Path.Combine(ContentCache.RootPath, "videos", badId + ".mp4")));
+    }
+
+    [Fact]
+    public void Video_DownloadCutOffPartway_LeavesNoTempFileBehind()
+    {
+        var id = "vid-" + Guid.NewGuid().ToString("N");
+        // A server that promises more bytes than it sends, then drops the connection.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            var request = new StreamReader(stream);
+            while (request.ReadLine() is { Length: > 0 }) { }
+            stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n"));
+            stream.Write(new byte[1000]);
+        });
+
+        ContentCache.EnsureVideoCachedAsync(id, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/{id}.mp4", 1, null);
+        serve.Wait();
+        listener.Stop();
+        WaitFor(() => File.ReadAllText(PlayerLogPath).Contains($"FAILED to cache video {id}"));
+
+        Assert.Empty(Directory.GetFiles(Path.Combine(ContentCache.RootPath, "videos"), id + "*"));
     }
 
     [Fact]
