@@ -357,7 +357,8 @@ public partial class App : Application
         // content rather than advancing a schedule or pulling in new cloud
         // config. The remaining tradeoff is a brief visual reset if a
         // video/page happens to be on screen at that exact minute.
-        foreach (var window in _monitorWindows)
+        // Iterates a copy, since a poll or display resync can open a window while a rebuild awaits.
+        foreach (var window in _monitorWindows.ToList())
         {
             await window.RebuildWebViewAsync();
         }
@@ -425,8 +426,11 @@ public partial class App : Application
                     await ExecuteReloadContentAsync(command.TargetDisplayId);
                     break;
                 case "restart_player":
+                    // The relaunch ends this process, so success is reported before it.
+                    await http.ReportCommandResultAsync(_credentials!.DeviceToken, command.Id, "succeeded");
+                    PlayerLog.Write($"Command {command.Id} succeeded.");
                     ExecuteRestartPlayer();
-                    break;
+                    return;
                 case "reboot_device":
                     ExecuteRebootDevice();
                     break;
@@ -465,11 +469,12 @@ public partial class App : Application
     private async Task ExecuteReloadContentAsync(string? targetDisplayId)
     {
         var targets = targetDisplayId == null
-            ? _monitorWindows
+            ? _monitorWindows.ToList()
             : _monitorWindows.Where(w => w.CurrentDisplayId == targetDisplayId).ToList();
 
         // A targeted Display with no open window throws, which ExecuteCommandAsync reports as
-        // "failed". A null target means every open window.
+        // "failed". A null target means every window open now; one the fetch below opens has
+        // just loaded its content.
         if (targetDisplayId != null && targets.Count == 0)
         {
             throw new InvalidOperationException($"No open window is currently showing Display {targetDisplayId}.");
@@ -572,6 +577,12 @@ public partial class App : Application
         // (ConsumeClearCacheOnNextStartFlag) already finds them.
         WatchdogCoordination.MarkClearCacheOnNextStart();
         WatchdogCoordination.MarkIntentionalExit();
+
+        // The single-instance mutex is let go first, so the successor doesn't find it still held
+        // and exit at once.
+        try { _singleInstanceMutex?.ReleaseMutex(); } catch { }
+        _singleInstanceMutex?.Dispose();
+        _singleInstanceMutex = null;
 
         var exePath = Environment.ProcessPath;
         if (exePath != null)
@@ -908,7 +919,8 @@ public partial class App : Application
             // Runs for new and existing windows alike, so alternation state always follows the
             // latest config.
             _monitorWindows[i].UpdateAlternation(
-                contentUrl, contentType, pdfPages, rotationSeconds, alternateSources, alternationSeconds);
+                contentUrl, contentType, pdfPages, rotationSeconds, alternateSources, alternationSeconds,
+                resolvedSourceId, resolvedVersion, resolvedChecksum, resolvedPdfPageChecksums);
         }
     }
 

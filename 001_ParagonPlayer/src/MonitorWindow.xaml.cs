@@ -38,6 +38,10 @@ namespace ParagonPlayer
         private string _primaryContentType;
         private List<string> _primaryPdfPages;
         private int? _primaryRotationSeconds;
+        private string _primaryContentId;
+        private int? _primaryVersion;
+        private string _primaryChecksumSha256;
+        private List<string> _primaryPdfPageChecksumsSha256;
         private int _alternationCycle;
 
         // Stored as a Task (not just a bool) so overlapping update-check ticks
@@ -404,6 +408,8 @@ namespace ParagonPlayer
                     navigationResult.TrySetResult(e.IsSuccess);
                 }
                 newBrowser.CoreWebView2.NavigationCompleted += onceOnlyNavigation;
+                string rebuildKey = BuildContentKey(_currentContentUrl, _currentContentType, _currentPdfPages, _currentRotationSeconds);
+                int? rebuildVersion = _currentVersion;
                 try
                 {
                     NavigateToResolvedContent(newBrowser, _currentContentUrl, _currentContentType, _currentPdfPages, _currentRotationSeconds, _currentContentId, _currentVersion, _currentChecksumSha256, _currentPdfPageChecksumsSha256);
@@ -432,6 +438,14 @@ namespace ParagonPlayer
                 // only after the rebuild navigation above has finished.
                 newBrowser.CoreWebView2.NavigationCompleted += Browser_NavigationCompleted;
                 newBrowser.CoreWebView2.NewWindowRequested += Browser_NewWindowRequested;
+
+                // Content applied while the replacement was loading went to the old control only;
+                // the replacement follows it before the swap.
+                if (rebuildKey != BuildContentKey(_currentContentUrl, _currentContentType, _currentPdfPages, _currentRotationSeconds)
+                    || rebuildVersion != _currentVersion)
+                {
+                    NavigateToResolvedContent(newBrowser, _currentContentUrl, _currentContentType, _currentPdfPages, _currentRotationSeconds, _currentContentId, _currentVersion, _currentChecksumSha256, _currentPdfPageChecksumsSha256);
+                }
 
                 // This reassigns the code-behind field that other methods use. The x:Name
                 // registration in the XAML namescope is not changed.
@@ -790,12 +804,17 @@ namespace ParagonPlayer
         /// </summary>
         public void UpdateAlternation(
             string primaryUrl, string primarySourceType, List<string> primaryPdfPages, int? rotationSeconds,
-            List<AlternateSourceItem> alternateSources, int? alternationSeconds)
+            List<AlternateSourceItem> alternateSources, int? alternationSeconds,
+            string primaryContentId = null, int? primaryVersion = null, string primaryChecksumSha256 = null, List<string> primaryPdfPageChecksumsSha256 = null)
         {
             _primaryContentUrl = primaryUrl;
             _primaryContentType = primarySourceType;
             _primaryPdfPages = primaryPdfPages;
             _primaryRotationSeconds = rotationSeconds;
+            _primaryContentId = primaryContentId;
+            _primaryVersion = primaryVersion;
+            _primaryChecksumSha256 = primaryChecksumSha256;
+            _primaryPdfPageChecksumsSha256 = primaryPdfPageChecksumsSha256;
 
             // Alternation needs at least one alternate source and a positive interval. Anything
             // else turns it off and leaves the Display showing whatever is currently on screen.
@@ -856,11 +875,13 @@ namespace ParagonPlayer
             {
                 if (_alternationCycle == 0)
                 {
-                    // The primary is applied without a content ID, version or checksums, so video
-                    // and PDF caching look up a null ID for swapped-in content. The alternates
-                    // below are applied the same way.
+                    // The primary comes back with its content ID, version and checksums, so it is
+                    // served from the cache again. The alternates below carry none, so video and
+                    // PDF caching look up a null ID for them.
                     await ApplyContentAsync(_primaryContentUrl, _currentDisplayId, isInitialLoad: false,
-                        applyReason: reason, sourceType: _primaryContentType, pdfPages: _primaryPdfPages, rotationSeconds: _primaryRotationSeconds);
+                        applyReason: reason, sourceType: _primaryContentType, pdfPages: _primaryPdfPages, rotationSeconds: _primaryRotationSeconds,
+                        contentId: _primaryContentId, version: _primaryVersion,
+                        checksumSha256: _primaryChecksumSha256, pdfPageChecksumsSha256: _primaryPdfPageChecksumsSha256);
                 }
                 else
                 {
