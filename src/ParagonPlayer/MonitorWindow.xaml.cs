@@ -352,7 +352,7 @@ namespace ParagonPlayer
             // cached files over https instead of file://.
             ContentCache.EnsureRootExists();
             core.SetVirtualHostNameToFolderMapping(
-                "paragon-content-cache.local", ContentCache.RootPath,
+                ContentCache.VirtualHostName, ContentCache.RootPath,
                 CoreWebView2HostResourceAccessKind.Allow);
         }
 
