@@ -39,10 +39,9 @@ static class SessionLauncher
             }
 
             // Duplicate into a primary token we can hand to CreateProcessAsUser.
-            const uint MAXIMUM_ALLOWED = 0x02000000;
             if (!NativeMethods.DuplicateTokenEx(
                     userToken,
-                    MAXIMUM_ALLOWED,
+                    NativeMethods.MAXIMUM_ALLOWED,
                     IntPtr.Zero,
                     NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
                     NativeMethods.TOKEN_TYPE.TokenPrimary,
@@ -160,10 +159,9 @@ static class SessionLauncher
                 var linkedToken = Marshal.ReadIntPtr(linkedBuffer);
                 try
                 {
-                    const uint MAXIMUM_ALLOWED = 0x02000000;
                     if (!NativeMethods.DuplicateTokenEx(
                             linkedToken,
-                            MAXIMUM_ALLOWED,
+                            NativeMethods.MAXIMUM_ALLOWED,
                             IntPtr.Zero,
                             NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
                             NativeMethods.TOKEN_TYPE.TokenPrimary,
