@@ -372,7 +372,7 @@ namespace ParagonPlayer
                 return;
             }
 
-            var parent = (Browser.Parent as System.Windows.Controls.Panel);
+            var parent = Browser.Parent as System.Windows.Controls.Panel;
             if (parent == null)
             {
                 PlayerLog.Write($"Display {_displayNumber}: skipped WebView2 rebuild -- Browser has no Panel parent.");

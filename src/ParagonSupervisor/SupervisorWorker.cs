@@ -130,7 +130,7 @@ class SupervisorWorker : BackgroundService
         try
         {
             var dir = Path.GetDirectoryName(LogPath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir!);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.AppendAllText(LogPath, line + Environment.NewLine);
         }
         catch
